@@ -3,6 +3,7 @@ using System.IdentityModel.Tokens.Jwt;
 using System.IO;
 using System.Net;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Security.Claims;
 using System.Text;
@@ -62,6 +63,13 @@ namespace authws.Tests
             Assert.Contains(text, await response.Content.ReadAsStringAsync());
         }
 
+        private Task<HttpResponseMessage> Home(string token)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Get, "/api/v1/dashboard/Home");
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+            return _client.SendAsync(request);
+        }
+
         [Fact]
         public async Task GetUserData_answers_the_customer_of_the_token()
         {
@@ -91,5 +99,11 @@ namespace authws.Tests
             await Answers(bad, "Token not valid", await _client.PostAsync("/api/v1/dashboard/Test1", null));
         }
 
+        [Fact]
+        public async Task Home_answers_the_caller_of_a_token_signed_with_the_configured_key_only()
+        {
+            await Answers(HttpStatusCode.OK, Profile, await Home(Token("u1")));
+            Assert.Equal(HttpStatusCode.InternalServerError, (await Home(Token("u1", "another-key-of-at-least-thirty-two-bytes"))).StatusCode);
+        }
     }
 }
