@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
@@ -21,11 +22,13 @@ namespace authws.Controllers
     {
         private readonly ClaimsPrincipal _caller;
         private readonly ApplicationDbContext _appDbContext;
+        private readonly JwtBearerOptions _jwtOptions;
 
-        public DashboardController(UserManager<AppUser> userManager, ApplicationDbContext appDbContext, IHttpContextAccessor httpContextAccessor)
+        public DashboardController(UserManager<AppUser> userManager, ApplicationDbContext appDbContext, IHttpContextAccessor httpContextAccessor, IOptionsMonitor<JwtBearerOptions> jwtOptions)
         {
             _caller = httpContextAccessor.HttpContext.User;
             _appDbContext = appDbContext;
+            _jwtOptions = jwtOptions.Get(JwtBearerDefaults.AuthenticationScheme);
         }
 
         // GET api/v1/dashboard/GetUserData
@@ -40,7 +43,7 @@ namespace authws.Controllers
             try
             {
                 var tokenHandler = new JwtSecurityTokenHandler();
-                var tokenS = tokenHandler.ReadToken(tokenString) as JwtSecurityToken;
+                var tokenS = tokenHandler.ValidateToken(tokenString, _jwtOptions.TokenValidationParameters, out _);
 
                 string UserId = tokenS.Claims.First(claim => claim.Type == "id").Value.ToString();
                 var customer = await _appDbContext.Customers.Include(c => c.Identity).SingleAsync(c => c.Identity.Id == UserId);
@@ -79,7 +82,7 @@ namespace authws.Controllers
             try
             {
                 var tokenHandler = new JwtSecurityTokenHandler();
-                var tokenS = tokenHandler.ReadToken(tokenString_) as JwtSecurityToken;
+                var tokenS = tokenHandler.ValidateToken(tokenString_, _jwtOptions.TokenValidationParameters, out _);
 
                 string UserId = tokenS.Claims.First(claim => claim.Type == "id").Value.ToString();
                 var customer = await _appDbContext.Customers.Include(c => c.Identity).SingleAsync(c => c.Identity.Id == UserId);
@@ -110,7 +113,7 @@ namespace authws.Controllers
             try
             {
                 var tokenHandler = new JwtSecurityTokenHandler();
-                var tokenS = tokenHandler.ReadToken(tokenString) as JwtSecurityToken;
+                var tokenS = tokenHandler.ValidateToken(tokenString, _jwtOptions.TokenValidationParameters, out _);
 
                 string UserId = tokenS.Claims.First(claim => claim.Type == "id").Value.ToString();
                 var customer = await _appDbContext.Customers.Include(c => c.Identity).SingleAsync(c => c.Identity.Id == UserId);

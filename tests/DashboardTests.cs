@@ -40,6 +40,7 @@ namespace authws.Tests
     public class DashboardTests : IClassFixture<App>
     {
         private const string Profile = "\"firstName\":\"Ada\"";
+        private const string OtherKey = "another-key-of-at-least-thirty-two-bytes";
         private readonly App _app;
         private readonly HttpClient _client;
 
@@ -74,18 +75,21 @@ namespace authws.Tests
         public async Task GetUserData_answers_the_customer_of_the_token()
         {
             await Answers(HttpStatusCode.OK, Profile, await _client.GetAsync("/api/v1/dashboard/GetUserData?tokenString=" + Token("u1")));
+            await Answers(HttpStatusCode.BadRequest, "Token not valid", await _client.GetAsync("/api/v1/dashboard/GetUserData?tokenString=" + Token("u1", OtherKey)));
         }
 
         [Fact]
         public async Task GetUser_answers_the_customer_of_the_token_in_the_body()
         {
             await Answers(HttpStatusCode.OK, Profile, await _client.PostAsJsonAsync("/api/v1/dashboard/GetUser", new { tokenString = Token("u1") }));
+            await Answers(HttpStatusCode.BadRequest, "Token not valid", await _client.PostAsJsonAsync("/api/v1/dashboard/GetUser", new { tokenString = Token("u1", OtherKey) }));
         }
 
         [Fact]
         public async Task Test1_answers_the_customer_of_the_token()
         {
             await Answers(HttpStatusCode.OK, Profile, await _client.PostAsync("/api/v1/dashboard/Test1?tokenString=" + Token("u1"), null));
+            await Answers(HttpStatusCode.BadRequest, "Token not valid", await _client.PostAsync("/api/v1/dashboard/Test1?tokenString=" + Token("u1", OtherKey), null));
         }
 
         [Fact]
@@ -103,7 +107,7 @@ namespace authws.Tests
         public async Task Home_answers_the_caller_of_a_token_signed_with_the_configured_key_only()
         {
             await Answers(HttpStatusCode.OK, Profile, await Home(Token("u1")));
-            Assert.Equal(HttpStatusCode.InternalServerError, (await Home(Token("u1", "another-key-of-at-least-thirty-two-bytes"))).StatusCode);
+            Assert.Equal(HttpStatusCode.InternalServerError, (await Home(Token("u1", OtherKey))).StatusCode);
         }
     }
 }
