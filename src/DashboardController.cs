@@ -43,10 +43,10 @@ namespace authws.Controllers
             try
             {
                 var tokenHandler = new JwtSecurityTokenHandler();
-                var tokenS = tokenHandler.ValidateToken(tokenString, _jwtOptions.TokenValidationParameters, out _);
+                var principal = tokenHandler.ValidateToken(tokenString, _jwtOptions.TokenValidationParameters, out _);
 
-                string UserId = tokenS.Claims.First(claim => claim.Type == "id").Value.ToString();
-                var customer = await _appDbContext.Customers.Include(c => c.Identity).SingleAsync(c => c.Identity.Id == UserId);
+                string userId = principal.Claims.First(claim => claim.Type == "id").Value;
+                var customer = await _appDbContext.Customers.Include(c => c.Identity).SingleAsync(c => c.Identity.Id == userId);
 
                 return new OkObjectResult(new
                 {
@@ -82,10 +82,10 @@ namespace authws.Controllers
             try
             {
                 var tokenHandler = new JwtSecurityTokenHandler();
-                var tokenS = tokenHandler.ValidateToken(tokenString_, _jwtOptions.TokenValidationParameters, out _);
+                var principal = tokenHandler.ValidateToken(tokenString_, _jwtOptions.TokenValidationParameters, out _);
 
-                string UserId = tokenS.Claims.First(claim => claim.Type == "id").Value.ToString();
-                var customer = await _appDbContext.Customers.Include(c => c.Identity).SingleAsync(c => c.Identity.Id == UserId);
+                string userId = principal.Claims.First(claim => claim.Type == "id").Value;
+                var customer = await _appDbContext.Customers.Include(c => c.Identity).SingleAsync(c => c.Identity.Id == userId);
 
                 return new OkObjectResult(new
                 {
@@ -113,10 +113,10 @@ namespace authws.Controllers
             try
             {
                 var tokenHandler = new JwtSecurityTokenHandler();
-                var tokenS = tokenHandler.ValidateToken(tokenString, _jwtOptions.TokenValidationParameters, out _);
+                var principal = tokenHandler.ValidateToken(tokenString, _jwtOptions.TokenValidationParameters, out _);
 
-                string UserId = tokenS.Claims.First(claim => claim.Type == "id").Value.ToString();
-                var customer = await _appDbContext.Customers.Include(c => c.Identity).SingleAsync(c => c.Identity.Id == UserId);
+                string userId = principal.Claims.First(claim => claim.Type == "id").Value;
+                var customer = await _appDbContext.Customers.Include(c => c.Identity).SingleAsync(c => c.Identity.Id == userId);
 
                 return new OkObjectResult(new
                 {
