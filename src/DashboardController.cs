@@ -69,20 +69,17 @@ namespace authws.Controllers
         // POST api/v1/dashboard/GetUser
         [HttpPost("GetUser")]
         [Route("/api/v1/dashboard/GetUser")]
-        public async Task<IActionResult> GetUser([FromBody] tauth AuthString)
+        public async Task<IActionResult> GetUser([FromBody] tauth body)
         {
-            string tokenString_ = null;
-            if (AuthString == null)
+            if (body == null)
             {
                 return BadRequest("No token given");
-            } else {
-              tokenString_ = AuthString.tokenString;
             }
 
             try
             {
                 var tokenHandler = new JwtSecurityTokenHandler();
-                var principal = tokenHandler.ValidateToken(tokenString_, _jwtOptions.TokenValidationParameters, out _);
+                var principal = tokenHandler.ValidateToken(body.tokenString, _jwtOptions.TokenValidationParameters, out _);
 
                 string userId = principal.Claims.First(claim => claim.Type == "id").Value;
                 var customer = await _appDbContext.Customers.Include(c => c.Identity).SingleAsync(c => c.Identity.Id == userId);
